@@ -152,6 +152,8 @@ namespace App.Licensing
                 token = key.GetValue("Token") as string ?? "";
             }
             licence = Parse(token);
+            // What Open loads is not verified, so nothing it holds may count as a valid licence.
+            VerifyError = LicenseStatus.Missing;
             return licence != null;
         }
 
