@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using System.Threading.Tasks;
 
 namespace App.Licensing
 {
@@ -178,8 +179,10 @@ namespace App.Licensing
 				WorkingDirectory = Path.GetDirectoryName(exe)
 			}))
 			{
+				// Error text is read alongside the output, so neither pipe can fill and block the tool.
+				Task<string> errorText = process.StandardError.ReadToEndAsync();
 				string text = process.StandardOutput.ReadToEnd();
-				string text2 = process.StandardError.ReadToEnd();
+				string text2 = errorText.Result;
 				process.WaitForExit();
 				return new ProcessResult
 				{
