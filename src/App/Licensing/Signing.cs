@@ -172,12 +172,20 @@ namespace App.Licensing
                     return false;
                 }
                 // File.Move throws when the target already exists, so the old copy is deleted
-                // first.
-                if (File.Exists(text))
+                // first. A copy in use, as by another instance, can't be deleted: it stays, and the
+                // new one is dropped.
+                try
                 {
-                    File.Delete(text);
+                    if (File.Exists(text))
+                    {
+                        File.Delete(text);
+                    }
+                    File.Move(text3, text);
                 }
-                File.Move(text3, text);
+                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+                {
+                    File.Delete(text3);
+                }
             }
             return SignToolLocator.FileExists(text);
         }
