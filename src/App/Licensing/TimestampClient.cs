@@ -61,12 +61,14 @@ namespace App.Licensing
             }
             catch (WebException webException)
             {
-                HttpWebResponse errorResponse = webException.Response as HttpWebResponse;
-                if (errorResponse == null)
+                using (HttpWebResponse errorResponse = webException.Response as HttpWebResponse)
                 {
-                    return StringTable.GetString(19189) + webException.Message;
+                    if (errorResponse == null)
+                    {
+                        return StringTable.GetString(19189) + webException.Message;
+                    }
+                    return StringTable.GetString(19067) + ((int)errorResponse.StatusCode).ToString() + StringTable.GetString(13391) + errorResponse.StatusDescription;
                 }
-                return StringTable.GetString(19067) + ((int)errorResponse.StatusCode).ToString() + StringTable.GetString(13391) + errorResponse.StatusDescription;
             }
             catch (Exception exception)
             {

@@ -110,18 +110,20 @@ namespace App.Licensing
             {
                 // Only WebException is caught, so failures such as a malformed URL in
                 // WebRequest.Create reach the caller.
-                HttpWebResponse errorResponse = webException.Response as HttpWebResponse;
-                // A timestamp endpoint can reject a plain probe with these statuses and still be
-                // answering, so they count as reachable.
-                if (errorResponse != null && (errorResponse.StatusCode == HttpStatusCode.BadRequest || errorResponse.StatusCode == HttpStatusCode.MethodNotAllowed || errorResponse.StatusCode == HttpStatusCode.NoContent))
+                using (HttpWebResponse errorResponse = webException.Response as HttpWebResponse)
                 {
-                    return StringTable.GetString(19756) + url;
+                    // A timestamp endpoint can reject a plain probe with these statuses and still be
+                    // answering, so they count as reachable.
+                    if (errorResponse != null && (errorResponse.StatusCode == HttpStatusCode.BadRequest || errorResponse.StatusCode == HttpStatusCode.MethodNotAllowed || errorResponse.StatusCode == HttpStatusCode.NoContent))
+                    {
+                        return StringTable.GetString(19756) + url;
+                    }
+                    if (errorResponse != null && errorResponse.StatusCode == HttpStatusCode.NotFound && probeUrl == url)
+                    {
+                        return StringTable.GetString(19928) + url;
+                    }
+                    return StringTable.GetString(20114) + webException.Message;
                 }
-                if (errorResponse != null && errorResponse.StatusCode == HttpStatusCode.NotFound && probeUrl == url)
-                {
-                    return StringTable.GetString(19928) + url;
-                }
-                return StringTable.GetString(20114) + webException.Message;
             }
         }
 
