@@ -130,9 +130,9 @@ namespace App.Licensing
         private static bool TryParseResponseStatus(byte[] response, out string error)
         {
             error = StringTable.GetString(19299);
-            // A response must open with a SEQUENCE, and fewer than 8 bytes cannot hold the two
+            // A response must open with a SEQUENCE, and fewer than 7 bytes cannot hold the two
             // SEQUENCE headers and the status.
-            if (response == null || response.Length < 8 || response[0] != 48)
+            if (response == null || response.Length < 7 || response[0] != 48)
             {
                 return false;
             }
