@@ -63,9 +63,9 @@ namespace App.Licensing
             }
         }
 
-        public static LicenseStatus2 Resolve()
+        public static SignToolStatus Resolve()
         {
-            LicenseStatus2 result = new LicenseStatus2();
+            SignToolStatus result = new SignToolStatus();
             string path = SignToolLocator.CommonAppDataRoot();
             string text = SignToolLocator.UserDataRoot();
             // The shared root wins when writable. Otherwise the per-user root is tried. When both
@@ -122,7 +122,7 @@ namespace App.Licensing
             return text;
         }
 
-        private static bool TryUseRoot(string root, LicenseStatus2 state)
+        private static bool TryUseRoot(string root, SignToolStatus state)
         {
             try
             {
@@ -190,7 +190,7 @@ namespace App.Licensing
             return SignToolLocator.FileExists(text);
         }
 
-        private static string BuildDetail(LicenseStatus2 state)
+        private static string BuildDetail(SignToolStatus state)
         {
             StringBuilder stringBuilder = new StringBuilder();
             stringBuilder.AppendLine(state.UsedAppData ? StringTable.GetString(18183) : StringTable.GetString(18146))

@@ -4,7 +4,7 @@ namespace App.Licensing
     /// What SignToolLocator.Resolve found: the data root it chose and which signing tool copies
     /// are ready under it.
     /// </summary>
-    internal class LicenseStatus2
+    internal class SignToolStatus
     {
         public string Root;
         public bool UsedAppData;
