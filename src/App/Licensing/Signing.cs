@@ -10,13 +10,11 @@ namespace App.Licensing
     /// </summary>
     internal static class SignToolLocator
     {
-        // Constants
         public const string SignTool64FileName = "Midarix.Authenticode.signtool.x64.exe";
         public const string SignTool32FileName = "Midarix.Authenticode.signtool.x86.exe";
 
         private static string _cachedRootDirectory;
 
-        // Properties
         public static string ActiveRoot
         {
             get
@@ -66,24 +64,24 @@ namespace App.Licensing
         public static SignToolStatus Resolve()
         {
             SignToolStatus result = new SignToolStatus();
-            string path = SignToolLocator.CommonAppDataRoot();
-            string text = SignToolLocator.UserDataRoot();
+            string commonRoot = SignToolLocator.CommonAppDataRoot();
+            string userRoot = SignToolLocator.UserDataRoot();
             // The shared root wins when writable. Otherwise the per-user root is tried. When both
             // fail, Detail keeps only the per-user exception text, because the second probe
             // overwrites it.
-            if (SignToolLocator.TryUseRoot(path, result))
+            if (SignToolLocator.TryUseRoot(commonRoot, result))
             {
-                result.Root = path;
+                result.Root = commonRoot;
                 result.UsedAppData = false;
             }
-            else if (SignToolLocator.TryUseRoot(text, result))
+            else if (SignToolLocator.TryUseRoot(userRoot, result))
             {
-                result.Root = text;
+                result.Root = userRoot;
                 result.UsedAppData = true;
             }
             else
             {
-                result.Root = text;
+                result.Root = userRoot;
                 result.UsedAppData = true;
                 result.Detail = StringTable.GetString(17884);
                 return result;
@@ -103,23 +101,18 @@ namespace App.Licensing
             {
                 SignToolLocator.Resolve();
             }
-            string text = Path.Combine(new string[]
-            {
-                SignToolLocator.ActiveRoot,
-                architecture,
-                StringTable.GetString(18014)
-            });
+            string toolPath = Path.Combine(SignToolLocator.ActiveRoot, architecture, StringTable.GetString(18014));
             // Extracts on demand once, then re-checks. A missing or empty file after that throws
             // instead of returning a path.
-            if (!SignToolLocator.FileExists(text))
+            if (!SignToolLocator.FileExists(toolPath))
             {
                 SignToolLocator.TryExtractArtifact(architecture);
             }
-            if (!SignToolLocator.FileExists(text))
+            if (!SignToolLocator.FileExists(toolPath))
             {
-                throw new InvalidOperationException(architecture + StringTable.GetString(18039) + text);
+                throw new InvalidOperationException(architecture + StringTable.GetString(18039) + toolPath);
             }
-            return text;
+            return toolPath;
         }
 
         private static bool TryUseRoot(string root, SignToolStatus state)
@@ -130,9 +123,9 @@ namespace App.Licensing
                 // deleting a probe file. Any exception counts as unusable.
                 Directory.CreateDirectory(Path.Combine(root, StringTable.GetString(17417)));
                 Directory.CreateDirectory(Path.Combine(root, StringTable.GetString(17424)));
-                string text = Path.Combine(root, StringTable.GetString(18108));
-                File.WriteAllText(text, StringTable.GetString(14861));
-                File.Delete(text);
+                string probePath = Path.Combine(root, StringTable.GetString(18108));
+                File.WriteAllText(probePath, StringTable.GetString(14861));
+                File.Delete(probePath);
                 return true;
             }
             catch (Exception ex)
@@ -144,31 +137,30 @@ namespace App.Licensing
 
         private static bool TryExtractArtifact(string architecture)
         {
-            string path = Path.Combine(SignToolLocator.ActiveRoot, architecture);
-            Directory.CreateDirectory(path);
-            string text = Path.Combine(path, StringTable.GetString(18014));
+            string folder = Path.Combine(SignToolLocator.ActiveRoot, architecture);
+            Directory.CreateDirectory(folder);
+            string toolPath = Path.Combine(folder, StringTable.GetString(18014));
             // Only the exact 17417 folder name selects the first resource. Every other
             // architecture string maps to the second one.
-            string text2 = (architecture == StringTable.GetString(17417) ? StringTable.GetString(17746) : StringTable.GetString(17815));
-            using (Stream stream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream(text2))
+            string resourceName = (architecture == StringTable.GetString(17417) ? StringTable.GetString(17746) : StringTable.GetString(17815));
+            using (Stream stream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName))
             {
                 // With no embedded resource there is nothing to unpack. Any non-empty file already
                 // on disk still counts as ready.
                 if (stream == null)
                 {
-                    return SignToolLocator.FileExists(text);
+                    return SignToolLocator.FileExists(toolPath);
                 }
                 // Copies to a sibling temp file first, so an interrupted copy never replaces an
                 // existing tool. Only a non-empty copy is moved into place.
-                string text3 = text + StringTable.GetString(18137);
-                using (FileStream fileStream = new FileStream(text3, FileMode.Create, FileAccess.Write, FileShare.None))
+                string tempPath = toolPath + StringTable.GetString(18137);
+                using (FileStream fileStream = new FileStream(tempPath, FileMode.Create, FileAccess.Write, FileShare.None))
                 {
                     stream.CopyTo(fileStream);
                 }
-                FileInfo fileInfo = new FileInfo(text3);
-                if (fileInfo.Length == 0L)
+                if (new FileInfo(tempPath).Length == 0L)
                 {
-                    File.Delete(text3);
+                    File.Delete(tempPath);
                     return false;
                 }
                 // File.Move throws when the target already exists, so the old copy is deleted
@@ -176,18 +168,18 @@ namespace App.Licensing
                 // new one is dropped.
                 try
                 {
-                    if (File.Exists(text))
+                    if (File.Exists(toolPath))
                     {
-                        File.Delete(text);
+                        File.Delete(toolPath);
                     }
-                    File.Move(text3, text);
+                    File.Move(tempPath, toolPath);
                 }
                 catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
                 {
-                    File.Delete(text3);
+                    File.Delete(tempPath);
                 }
             }
-            return SignToolLocator.FileExists(text);
+            return SignToolLocator.FileExists(toolPath);
         }
 
         private static string BuildDetail(SignToolStatus state)
