@@ -77,8 +77,8 @@ namespace App.Licensing
 						if (signRequested)
 						{
 							// A file whose signing fails is counted once, logged with the exit
-							// code, and skipped, so RunCmd never sees it.
-							ProcessResult signResult = ToolRunner.RunCommand(certificatePath, file, timestampUrl, digest, options.ContainsKey(StringTable.GetString(862)));
+							// code, and skipped, so RunVerify never sees it.
+							ProcessResult signResult = ToolRunner.RunSign(certificatePath, file, timestampUrl, digest, options.ContainsKey(StringTable.GetString(862)));
 							Console.WriteLine(signResult.Output);
 							if (!signResult.Succeeded)
 							{
@@ -88,7 +88,7 @@ namespace App.Licensing
 								continue;
 							}
 						}
-						result = ToolRunner.RunCmd(file);
+						result = ToolRunner.RunVerify(file);
 						Console.WriteLine(result.Output);
 						if (!result.Succeeded)
 						{

@@ -11,7 +11,7 @@ namespace App.Licensing
 		/// <summary>
 		/// A dry run uses only the current platform folder. A real run may retry on the other one.
 		/// </summary>
-		public static ProcessResult RunCommand(string thumbprint, string target, string certificatePath, string certificatePassword, bool dryRun)
+		public static ProcessResult RunSign(string thumbprint, string target, string certificatePath, string certificatePassword, bool dryRun)
 		{
 			if (string.IsNullOrWhiteSpace(thumbprint))
 			{
@@ -77,21 +77,21 @@ namespace App.Licensing
 			}
 			stringBuilder.Append(StringTable.GetString(16136));
 			// Each path becomes its own quoted argument, in the given order.
-			foreach (string text in filePaths)
+			foreach (string filePath in filePaths)
 			{
-				stringBuilder.Append(' ').Append(Quote(text));
+				stringBuilder.Append(' ').Append(Quote(filePath));
 			}
 			return RunWithFallback(stringBuilder.ToString());
 		}
 
-		public static ProcessResult RunCmd(string target)
+		public static ProcessResult RunVerify(string target)
 		{
 			return RunTool(SignToolLocator.PlatformFolder, StringTable.GetString(16143) + Quote(target));
 		}
 
-		public static string ClassifyFailure(string stderrText)
+		public static string ClassifyFailure(string output)
 		{
-			string text = stderrText ?? string.Empty;
+			string text = output ?? string.Empty;
 			// Checks run in order and the first match wins. Reordering changes the explanation
 			// given for output that matches several phrases.
 			if (text.IndexOf(StringTable.GetString(16180), StringComparison.OrdinalIgnoreCase) >= 0)
@@ -131,13 +131,13 @@ namespace App.Licensing
 				return result;
 			}
 			// Any folder other than entry 17417 maps to 17417.
-			string text = ((platformFolder == StringTable.GetString(17417)) ? StringTable.GetString(17424) : StringTable.GetString(17417));
+			string otherFolder = ((platformFolder == StringTable.GetString(17417)) ? StringTable.GetString(17424) : StringTable.GetString(17417));
 			try
 			{
-				ProcessResult retryResult = RunTool(text, arguments);
+				ProcessResult retryResult = RunTool(otherFolder, arguments);
 				// Prefixes a note naming both folders, so the report shows which tool produced the
 				// output.
-				retryResult.Output = StringTable.GetString(17431) + text + StringTable.GetString(17458) + platformFolder + StringTable.GetString(17503) + Environment.NewLine + retryResult.Output;
+				retryResult.Output = StringTable.GetString(17431) + otherFolder + StringTable.GetString(17458) + platformFolder + StringTable.GetString(17503) + Environment.NewLine + retryResult.Output;
 				return retryResult;
 			}
 			catch (InvalidOperationException)
@@ -146,9 +146,9 @@ namespace App.Licensing
 			}
 		}
 
-		private static bool ShouldRetryOtherPlatform(string stderrText)
+		private static bool ShouldRetryOtherPlatform(string output)
 		{
-			string text = stderrText ?? string.Empty;
+			string text = output ?? string.Empty;
 			if (text.IndexOf(StringTable.GetString(17550), StringComparison.OrdinalIgnoreCase) < 0)
 			{
 				// One of the two retry phrases is also checked by ClassifyFailure.
@@ -180,14 +180,14 @@ namespace App.Licensing
 			}))
 			{
 				// Error text is read alongside the output, so neither pipe can fill and block the tool.
-				Task<string> errorText = process.StandardError.ReadToEndAsync();
-				string text = process.StandardOutput.ReadToEnd();
-				string text2 = errorText.Result;
+				Task<string> errorTask = process.StandardError.ReadToEndAsync();
+				string output = process.StandardOutput.ReadToEnd();
+				string error = errorTask.Result;
 				process.WaitForExit();
 				return new ProcessResult
 				{
 					ExitCode = process.ExitCode,
-					Output = (text + Environment.NewLine + text2).Trim()
+					Output = (output + Environment.NewLine + error).Trim()
 				};
 			}
 		}

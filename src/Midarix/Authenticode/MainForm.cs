@@ -109,7 +109,7 @@ namespace Midarix.Authenticode
             try
             {
                 foreach (string file in filesListBox.Items)
-                    ShowResult(ToolRunner.RunCmd(file));
+                    ShowResult(ToolRunner.RunVerify(file));
             }
             catch (InvalidOperationException x)
             {
