@@ -149,7 +149,7 @@ namespace App.Licensing
 						// fixed value below.
 						if (!args[index + 1].StartsWith(StringTable.GetString(939), StringComparison.Ordinal))
 						{
-							options[key] = args[index = index + 1];
+							options[key] = args[++index];
 							continue;
 						}
 					}

@@ -14,8 +14,7 @@ namespace App.Licensing
         /// </summary>
         public static string RequestTimestamp(string url)
         {
-			string trimmed = url ?? "";
-            url = trimmed.Trim();
+            url = (url ?? "").Trim();
             if (url.Length == 0)
             {
                 return StringTable.GetString(18824);
@@ -197,7 +196,7 @@ namespace App.Licensing
             int value = 0;
             for (int i = 0; i < length; i++)
             {
-                value = (value << 8) | (int)data[offset + i];
+                value = (value << 8) | data[offset + i];
             }
             offset += length;
             return value;
@@ -217,17 +216,17 @@ namespace App.Licensing
             byte first = data[offset++];
             if ((first & 128) == 0)
             {
-                length = (int)first;
+                length = first;
                 return true;
             }
-            int byteCount = (int)(first & 127);
+            int byteCount = first & 127;
             if (byteCount < 1 || byteCount > 4 || offset + byteCount > data.Length)
             {
                 return false;
             }
             for (int i = 0; i < byteCount; i++)
             {
-                length = (length << 8) | (int)data[offset++];
+                length = (length << 8) | data[offset++];
             }
             return true;
         }

@@ -48,8 +48,7 @@ namespace App.Licensing
         /// </summary>
         public static void RemoveServer(string url)
         {
-			string trimmed = url ?? "";
-            url = trimmed.Trim();
+            url = (url ?? "").Trim();
             List<string> remaining = new List<string>();
             foreach (string server in LoadCustomServers())
             {
@@ -84,8 +83,7 @@ namespace App.Licensing
 
         public static string TestServer(string url)
         {
-			string trimmed = url ?? "";
-            url = trimmed.Trim();
+            url = (url ?? "").Trim();
             if (url.Length == 0)
             {
                 return StringTable.GetString(18824);
@@ -101,9 +99,7 @@ namespace App.Licensing
                 request.Timeout = 5000;
                 using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                 {
-                    string prefix = StringTable.GetString(19703);
-                    int statusCode = (int)response.StatusCode;
-                    return prefix + statusCode.ToString() + StringTable.GetString(14629) + url;
+                    return StringTable.GetString(19703) + ((int)response.StatusCode).ToString() + StringTable.GetString(14629) + url;
                 }
             }
             catch (WebException webException)

@@ -141,7 +141,7 @@ namespace App.Licensing
         private static void SaveLastCheckDate()
         {
             using (var registryKey = Registry.CurrentUser.CreateSubKey(StringTable.GetString(6890)))
-                registryKey.SetValue(StringTable.GetString(20931), (object) DateTime.Today.ToString(StringTable.GetString(7098)));
+                registryKey.SetValue(StringTable.GetString(20931), DateTime.Today.ToString(StringTable.GetString(7098)));
         }
 
         private static PatchInfo ParsePatchInfo(string text)
