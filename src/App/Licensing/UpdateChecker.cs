@@ -57,18 +57,18 @@ namespace App.Licensing
             }
             try
             {
-                var latestVersionInfo = FetchPatchInfo();
+                var patchInfo = FetchPatchInfo();
                 // The date is saved only after the fetch and parse succeed, so failed checks never
                 // refresh it.
                 SaveLastCheckDate();
                 return new UpdateResult()
                 {
                     Succeeded = true,
-                    IsNewer = latestVersionInfo.LatestVersion > currentVersion,
+                    IsNewer = patchInfo.LatestVersion > currentVersion,
                     CurrentVersion = FormatVersion(currentVersion),
-                    LatestVersion = FormatVersion(latestVersionInfo.LatestVersion),
-                    DownloadUrl = latestVersionInfo.DownloadUrl,
-                    Changelog = latestVersionInfo.Changelog
+                    LatestVersion = FormatVersion(patchInfo.LatestVersion),
+                    DownloadUrl = patchInfo.DownloadUrl,
+                    Changelog = patchInfo.Changelog
                 };
             }
             catch (WebException ex)
@@ -124,18 +124,18 @@ namespace App.Licensing
         {
             if (IsConnectionFailure(error))
                 return StringTable.GetString(21069);
-            string str;
+            string detail;
             // An HTTP error with a response shows its status code and description. Anything else
             // shows the exception message.
             if (error.Status != WebExceptionStatus.ProtocolError || !(error.Response is HttpWebResponse response))
             {
-                str = error.Message;
+                detail = error.Message;
             }
             else
             {
-                str = StringTable.GetString(21134) + ((int)response.StatusCode).ToString() + StringTable.GetString(13391) + response.StatusDescription + StringTable.GetString(4761);
+                detail = StringTable.GetString(21134) + ((int)response.StatusCode).ToString() + StringTable.GetString(13391) + response.StatusDescription + StringTable.GetString(4761);
             }
-            return StringTable.GetString(4585) + Environment.NewLine + str;
+            return StringTable.GetString(4585) + Environment.NewLine + detail;
         }
 
         private static void SaveLastCheckDate()
@@ -146,7 +146,7 @@ namespace App.Licensing
 
         private static PatchInfo ParsePatchInfo(string text)
         {
-            var latestVersionInfo = new PatchInfo()
+            var patchInfo = new PatchInfo()
             {
                 LatestVersion = new Version(0, 0, 0, 0)
             };
@@ -156,31 +156,31 @@ namespace App.Licensing
                 '\n'
             }, StringSplitOptions.RemoveEmptyEntries))
             {
-                var str = line.Trim();
-                var length = str.IndexOf('=');
-                if (length > 0)
+                var entry = line.Trim();
+                var separator = entry.IndexOf('=');
+                if (separator > 0)
                 {
-                    var key = str.Substring(0, length).Trim();
-                    var versionString = str.Substring(length + 1).Trim();
+                    var key = entry.Substring(0, separator).Trim();
+                    var value = entry.Substring(separator + 1).Trim();
                     if (key.Equals(StringTable.GetString(21189), StringComparison.OrdinalIgnoreCase))
                     {
-                        latestVersionInfo.LatestVersion = ParseVersion(versionString);
+                        patchInfo.LatestVersion = ParseVersion(value);
                     }
                     else if (key.Equals(StringTable.GetString(21204), StringComparison.OrdinalIgnoreCase))
                     {
-                        latestVersionInfo.DownloadUrl = versionString;
+                        patchInfo.DownloadUrl = value;
                     }
                     else if (key.Equals(StringTable.GetString(21211), StringComparison.OrdinalIgnoreCase))
                     {
-                        latestVersionInfo.Changelog = versionString;
+                        patchInfo.Changelog = value;
                     }
                 }
-                else if (latestVersionInfo.LatestVersion == new Version(0, 0, 0, 0))
+                else if (patchInfo.LatestVersion == new Version(0, 0, 0, 0))
                 {
-                    latestVersionInfo.LatestVersion = ParseVersion(str);
+                    patchInfo.LatestVersion = ParseVersion(entry);
                 }
             }
-            return latestVersionInfo;
+            return patchInfo;
         }
 
         private static Version NormalizeVersion(Version input)
