@@ -21,9 +21,8 @@ namespace App.Licensing
         public string KeyNote { get { return keyNote; } set { keyNote = value; } }
         public override string ToString()
         {
-            DateTime expires = NotAfter;
             // The format string comes from the table and uses the current culture.
-            string expiry = expires.ToString(StringTable.GetString(7098));
+            string expiry = NotAfter.ToString(StringTable.GetString(7098));
             // With a private key the fixed text is shown. Otherwise KeyNote holds the reason, or
             // the error text from reading the key.
             string keyText = HasPrivateKey ? StringTable.GetString(13272) : KeyNote;

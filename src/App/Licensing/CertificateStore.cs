@@ -60,8 +60,8 @@ namespace App.Licensing
             {
                 X509EnhancedKeyUsageExtension usageExtension = enumerator.Current as X509EnhancedKeyUsageExtension;
                 if (usageExtension == null) continue;
-                System.Security.Cryptography.OidEnumerator enumerator2 = usageExtension.EnhancedKeyUsages.GetEnumerator();
-                while (enumerator2.MoveNext()) { if (string.Equals(enumerator2.Current.Value, StringTable.GetString(13464), StringComparison.OrdinalIgnoreCase)) return true; }
+                System.Security.Cryptography.OidEnumerator usageEnumerator = usageExtension.EnhancedKeyUsages.GetEnumerator();
+                while (usageEnumerator.MoveNext()) { if (string.Equals(usageEnumerator.Current.Value, StringTable.GetString(13464), StringComparison.OrdinalIgnoreCase)) return true; }
             }
             return false;
         }

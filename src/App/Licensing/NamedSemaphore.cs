@@ -13,9 +13,9 @@ namespace App.Licensing
         {
             // If a semaphore with this name already exists, Windows opens it and ignores both
             // counts.
-            IntPtr e = NativeMethods.CreateSemaphore(IntPtr.Zero, initialCount, maximumCount, name);
+            IntPtr handle = NativeMethods.CreateSemaphore(IntPtr.Zero, initialCount, maximumCount, name);
             // This lets the inherited wait methods block on this semaphore.
-            base.Handle = e;
+            base.Handle = handle;
         }
 
         /// <summary>Releases the semaphore once</summary>
@@ -29,11 +29,11 @@ namespace App.Licensing
         /// <returns>Previous count</returns>
         internal int Release(int releaseCount)
         {
-            int e = 0;
+            int previousCount = 0;
             // This fails when the release would push the count above its maximum.
-            if(NativeMethods.ReleaseSemaphore(base.Handle, releaseCount, out e) == false)
+            if(NativeMethods.ReleaseSemaphore(base.Handle, releaseCount, out previousCount) == false)
                 throw new Exception();
-            return e;
+            return previousCount;
         }
     }
 }
