@@ -30,11 +30,11 @@ namespace Midarix.Authenticode
             InitializeComponent();
 
             // Derive version from assembly (AssemblyVersion)
-            Version v = Assembly.GetExecutingAssembly().GetName().Version;
+            Version version = Assembly.GetExecutingAssembly().GetName().Version;
 
             infoLabel.Text =
                 "IXDETRA" + Environment.NewLine +
-                "Version: " + (v != null ? v.ToString() : "") + Environment.NewLine +
+                "Version: " + (version != null ? version.ToString() : "") + Environment.NewLine +
                 Environment.NewLine +
                 "This program signs assemblies with Authenticode signature," + Environment.NewLine +
                 Environment.NewLine +
@@ -46,36 +46,34 @@ namespace Midarix.Authenticode
             defaultKeyTextBox.Text = string.IsNullOrWhiteSpace(LicenseState.SavedLicenseText) ? "No default signing key set." : LicenseState.SavedLicenseText;
 
             // Load the icon from the application directory if present
-            string exeDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "IXDETRA.ico");
+            string iconPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "IXDETRA.ico");
             // This runs after InitializeComponent, so a file beside the executable replaces the
             // embedded resource icon.
-            if (File.Exists(exeDir))
-                Icon = new Icon(exeDir);
+            if (File.Exists(iconPath))
+                Icon = new Icon(iconPath);
         }
 
         private static string GetCertificateSummary()
         {
             try
             {
-                ControlState info = new ControlState("Microsoft Enhanced RSA and AES Cryptographic Provider");
-                info.Edition = Edition.Default;
-                bool opened = info.Open();
-                string user = info.GetValue("User", "") ?? "";
-                string corp = info.GetValue("Corp", "") ?? "";
-                if (user == "") user = "";
-                if (corp == "") corp = "";
-                string exp = "";
+                ControlState license = new ControlState("Microsoft Enhanced RSA and AES Cryptographic Provider");
+                license.Edition = Edition.Default;
+                license.Open();
+                string user = license.GetValue("User", "") ?? "";
+                string corp = license.GetValue("Corp", "") ?? "";
+                string expires = "";
                 // Expires may throw, but the summary is still built without it, and an empty value
                 // leaves out the Expires line.
-                try { exp = info.Expires.ToString(); } catch { }
+                try { expires = license.Expires.ToString(); } catch { }
 
                 // Trial or assigned mode shows no expiry, and the user and corp lines appear only
                 // when they are non-empty.
-                if (LicenseState.IsTrialMode || info.IsAssigned())
+                if (LicenseState.IsTrialMode || license.IsAssigned())
                 {
                     return "Using assigned certificate." + (user.Length > 0 ? Environment.NewLine + "User: " + user : "") + (corp.Length > 0 ? Environment.NewLine + "Corp: " + corp : "");
                 }
-                return "Certificate" + Environment.NewLine + "User: " + (user.Length == 0 ? "(none)" : user) + Environment.NewLine + "Corp: " + (corp.Length == 0 ? "(none)" : corp) + (exp.Length == 0 ? "" : Environment.NewLine + "Expires: " + exp);
+                return "Certificate" + Environment.NewLine + "User: " + (user.Length == 0 ? "(none)" : user) + Environment.NewLine + "Corp: " + (corp.Length == 0 ? "(none)" : corp) + (expires.Length == 0 ? "" : Environment.NewLine + "Expires: " + expires);
             }
             catch
             {
@@ -86,11 +84,10 @@ namespace Midarix.Authenticode
 
         private void CopyKeyButton_Click(object sender, EventArgs e)
         {
-            string q = defaultKeyTextBox.Text;
-            string t = (q ?? "").Trim();
+            string key = (defaultKeyTextBox.Text ?? "").Trim();
             // Keep this literal in sync with the constructor's placeholder; whitespace-only text
             // is also refused.
-            if (t.Length == 0 || t == "No default signing key set.")
+            if (key.Length == 0 || key == "No default signing key set.")
             {
                 MessageBox.Show(this, "No default key to copy.", Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
@@ -99,12 +96,12 @@ namespace Midarix.Authenticode
             try
             {
                 // Passing true keeps the text on the clipboard after the application exits.
-                Clipboard.SetDataObject(t, true);
+                Clipboard.SetDataObject(key, true);
                 MessageBox.Show(this, "Default key copied to clipboard.", Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
-            catch (Exception x)
+            catch (Exception ex)
             {
-                MessageBox.Show(this, "Copy failed:" + Environment.NewLine + x.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(this, "Copy failed:" + Environment.NewLine + ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
