@@ -36,7 +36,7 @@ namespace Midarix.Authenticode
             _txtMachine.Text = LicenseState.SavedLicenseText ?? "";
         }
 
-        void OnActivate(object s, EventArgs e)
+        void OnBuy(object s, EventArgs e)
         {
             // A null buyUrl was stored as empty, so the button then does nothing.
             if (string.IsNullOrWhiteSpace(_buyUrl)) return;
@@ -180,7 +180,7 @@ namespace Midarix.Authenticode
             this._btnBuy.Size = new System.Drawing.Size(130, 30);
             this._btnBuy.TabIndex = 4;
             this._btnBuy.Text = "Buy a license";
-            this._btnBuy.Click += new System.EventHandler(this.OnActivate);
+            this._btnBuy.Click += new System.EventHandler(this.OnBuy);
             // 
             // lblMachine
             // 
