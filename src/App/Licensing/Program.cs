@@ -24,39 +24,39 @@ namespace App.Licensing
 
             if (!toolStatus.Found) return 1;
 
-            ControlState license = new ControlState(StringTable.GetString(953));
+            ControlState local = new ControlState(StringTable.GetString(953));
             Midarix.Authenticode.Services.LicenseGate licenseGate;
             try
             {
-                LicenseState.SavedLicenseText = license.ReadMachineCode() ?? "";
+                LicenseState.SavedLicenseText = local.ReadMachineCode() ?? "";
                 // The file is rewritten on every start, with empty text when no machine code could
                 // be read.
                 SaveLicenseText(LicenseState.SavedLicenseText);
 
-                license.Edition = Edition.Default;
-                if (!license.TryLoad())
+                local.Edition = Edition.Default;
+                if (!local.TryLoad())
                 {
                     // Product is filled only when loading failed and none is set. A failed Save is
                     // ignored.
-                    if (string.IsNullOrWhiteSpace(license.Product)) { license.Product = StringTable.GetString(11006); license.Save(); }
+                    if (string.IsNullOrWhiteSpace(local.Product)) { local.Product = StringTable.GetString(11006); bool saved = local.Save(); }
                 }
 
                 string licenseUrl = LicenseEndpoint.GetLicenseUrl(LicenseState.SavedLicenseText);
                 // Activation runs when not active or still in trial. On failure the machine code,
                 // or fixed text when empty, is shown for 6000 ms, and Main exits with 2.
-                if ((license.Activation != ActivationStatus.Active || license.IsTrial()) && !license.Activate(StringTable.GetString(827), licenseUrl))
+                if ((local.Activation != ActivationStatus.Active || local.IsTrial()) && !local.Activate(StringTable.GetString(827), licenseUrl))
                 {
                     Midarix.Authenticode.AutoClosingMessageBox.Show(StringTable.GetString(12184) + Environment.NewLine + Environment.NewLine + StringTable.GetString(12305) + Environment.NewLine + (string.IsNullOrEmpty(LicenseState.SavedLicenseText) ? StringTable.GetString(2346) : LicenseState.SavedLicenseText) + Environment.NewLine + Environment.NewLine + StringTable.GetString(12332) + Environment.NewLine + StringTable.GetString(12462) + Environment.NewLine + StringTable.GetString(12547) + Environment.NewLine + Environment.NewLine + StringTable.GetString(12600), StringTable.GetString(827), 6000);
-                    license.Release();
+                    local.Release();
                     return 2;
                 }
 
-                if (license.IsTrial())
+                if (local.IsTrial())
                 {
                     LicenseState.IsTrialMode = true;
                     // A TrialDays of zero or below falls back to 30.
-                    LicenseState.TrialDuration = ((license.TrialDays <= 0) ? 30 : license.TrialDays);
-                    LicenseState.TrialFileLimit = license.TrialFileLimit;
+                    LicenseState.TrialDuration = ((local.TrialDays <= 0) ? 30 : local.TrialDays);
+                    LicenseState.TrialFileLimit = local.TrialFileLimit;
                 }
                 else
                 {
@@ -69,8 +69,8 @@ namespace App.Licensing
             {
                 // Any exception during licensing, including file write errors, shows the message
                 // and the inner message, then exits with 2.
-                MessageBox.Show((ex.InnerException == null) ? ex.Message : (ex.Message + Environment.NewLine + ex.InnerException.Message), StringTable.GetString(827), MessageBoxButtons.OK, MessageBoxIcon.Hand);
-                license.Release();
+                DialogResult result = MessageBox.Show((ex.InnerException == null) ? ex.Message : (ex.Message + Environment.NewLine + ex.InnerException.Message), StringTable.GetString(827), MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                local.Release();
                 return 2;
             }
 
@@ -82,14 +82,14 @@ namespace App.Licensing
             if (args != null && args.Length >= 1)
             {
                 int exitCode = BatchRunner.Run(args);
-                license.Release();
+                local.Release();
                 return exitCode;
             }
 
             Application.Run(new Midarix.Authenticode.MainForm(licenseGate));
             // Release runs on every return after ControlState is created. Exit codes are 0 for
             // normal, 1 for no tool, 2 for licence failure.
-            license.Release();
+            local.Release();
             return 0;
         }
         private static void SaveLicenseText(string text)
