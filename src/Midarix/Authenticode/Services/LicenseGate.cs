@@ -242,7 +242,7 @@ namespace App.Licensing
 			{
 				directoryName = Environment.CurrentDirectory;
 			}
-			string text = Path.Combine(directoryName, StringTable.GetString(15706));
+			string reportPath = Path.Combine(directoryName, StringTable.GetString(15706));
 			StringBuilder stringBuilder = new StringBuilder();
 			stringBuilder.AppendLine(StringTable.GetString(15763));
 			stringBuilder.AppendLine(DateTime.Now.ToString(StringTable.GetString(5473)));
@@ -251,8 +251,8 @@ namespace App.Licensing
 			{
 				stringBuilder.AppendLine(line);
 			}
-			File.WriteAllText(text, stringBuilder.ToString());
-			return text;
+			File.WriteAllText(reportPath, stringBuilder.ToString());
+			return reportPath;
 		}
 	}
 }
